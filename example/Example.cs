@@ -18,9 +18,9 @@ var portal = new TempleMirrorPortal { Scene = level };
 Hook.TempleMirrorPortal.OnSwitchHit(null, portal, -1);
 Hook.TempleMirrorPortal.OnSwitchHit(null, portal, 1);
 Console.WriteLine($"Switches: torches {portal.leftTorch.Lit} {portal.rightTorch.Lit}, curtain {portal.curtain.Dropped}, trigger "
-    + $"{portal.canTrigger}, lighting {level.Lighting.Alpha:0.00}, {level.Particles.Count} particles, {Audio.Played}");
-Hook.CS04_MirrorPortal.OnEnd(null, new() { player = new() { Leader = { Followers = { "strawberry" } } } }, level);
-level.OnEndOfFrame?.Invoke();
+    + $"{portal.canTrigger}, lighting {level.Lighting.Alpha:0.0}, {level.Particles.Count} particles, {Audio.Played}");
+Hook.CS04_MirrorPortal.OnEnd(null, new() { player = new() { Leader = { Followers = { "berry" } } } }, level);
+level.OnEndOfFrame();
 var player = level.Tracker.GetEntity<Player>();
 Console.WriteLine($"Mirror end: {session.Level}, {player.IntroType}, strawberries {player.Leader.Followers.Count}");
 Leader.StoreStrawberries(player.Leader);
@@ -28,8 +28,7 @@ level.OnEndOfFrame = null;
 Hook.PlayerSeeker.End(null, new() { Scene = level });
 level.OnEndOfFrame?.Invoke();
 player = level.Tracker.GetEntity<Player>();
-Console.WriteLine($"Seeker end: {session.Level} at {session.RespawnPoint}, dreaming {session.Dreaming}, "
-    + $"strawberries {player.Leader.Followers.Count}");
+Console.WriteLine($"Seeker end: {session.Level} at {session.RespawnPoint}, dreaming {session.Dreaming}, strawberries {player.Leader.Followers.Count}");
 Hook.CrystalStaticSpinner.Destroy((self, boss) => { }, new() { Scene = level }, false);
 Console.WriteLine($"Spinner shatter: freeze {Celeste.Celeste.Frozen} s");
 main.Unload();

@@ -1,4 +1,4 @@
-// A stand-in for the game, its engine and its mod loader: what src/Main.cs and its host use. No clock runs here.
+// Stand-in for the game, its engine and its mod loader, for src/Main.cs and its host. No clock runs here.
 using System.Collections;
 using Microsoft.Xna.Framework;
 
@@ -17,7 +17,7 @@ public class Scene
     public void Remove(Entity entity) => Tracker.Remove(entity);
 }
 
-public class Tracker : List<Entity> { public T GetEntity<T>() where T : Entity => this.OfType<T>().FirstOrDefault(); }
+public class Tracker : List<Entity> { public T GetEntity<T>() => this.OfType<T>().FirstOrDefault(); }
 
 public class Entity
 {

@@ -5,7 +5,6 @@ using Hook = On.Celeste;
 
 namespace Celeste.Mod.Grim5.Tests;
 
-// null stands for an original method that must not run.
 public class MainTests : System.IDisposable
 {
     readonly Main main = new();
@@ -19,6 +18,11 @@ public class MainTests : System.IDisposable
     }
 
     public void Dispose() => main.Unload();
+
+    void AssertArrival(string room, Vector2 spawn, Player.IntroTypes intro) {
+        var player = level.Tracker.GetEntity<Player>();
+        Assert.Equal((room, spawn, intro, "berry"), (level.Session.Level, player.Position, player.IntroType, player.Leader.Followers[0]));
+    }
 
     [Fact]
     public void UnloadRemovesEveryHook()
@@ -60,7 +64,8 @@ public class MainTests : System.IDisposable
         Hook.TempleMirrorPortal.OnSwitchHit(null, portal, -1);
         Assert.Equal((0, false), (portal.leftTorch.Lit, portal.curtain.Dropped));
         Hook.TempleMirrorPortal.OnSwitchHit(null, portal, 1);
-        Assert.Equal((1, true, true, 100), (portal.rightTorch.Lit, portal.curtain.Dropped, portal.canTrigger, level.Particles.Count));
+        Assert.Equal((1, true, true, 100, true), (portal.rightTorch.Lit, portal.curtain.Dropped, portal.canTrigger,
+            level.Particles.Count, level.Lighting.Alpha < -0.39f && Audio.Played != null));
     }
 
     [Theory]
@@ -70,11 +75,10 @@ public class MainTests : System.IDisposable
     {
         var fader = new Fader();
         level.Add(fader);
-        var cutscene = new CS04_MirrorPortal { fader = fader, player = new() { Leader = { Followers = { "berry" } } }, WasSkipped = skipped };
-        Hook.CS04_MirrorPortal.OnEnd(null, cutscene, level);
+        Hook.CS04_MirrorPortal.OnEnd(null, new() { fader = fader, player = new() { Leader = { Followers = { "berry" } } },
+            WasSkipped = skipped }, level);
         level.OnEndOfFrame();
-        var player = level.Tracker.GetEntity<Player>();
-        Assert.Equal(("void", new(10, 5), "berry"), (level.Session.Level, player.Position, player.Leader.Followers[0]));
+        AssertArrival("void", new(10, 5), Player.IntroTypes.TempleMirrorVoid);
         Assert.Equal((!skipped, !skipped, !skipped), (fader.Ended, level.Wipe.Cancelled, level.Tracker.Contains(fader)));
     }
 
@@ -85,9 +89,8 @@ public class MainTests : System.IDisposable
         level.Add(new PlayerSeeker());
         Hook.PlayerSeeker.End(null, level.Tracker.GetEntity<PlayerSeeker>());
         level.OnEndOfFrame();
-        var player = (Player) Assert.Single(level.Tracker);
-        Assert.Equal(("c-00b", new(400, 60), "berry", true),
-            (level.Session.Level, player.Position, player.Leader.Followers[0], level.CanRetry));
+        AssertArrival("c-00b", new(400, 60), Player.IntroTypes.WakeUp);
+        Assert.Equal((1, true), (level.Tracker.Count, level.CanRetry));
     }
 
     [Fact]
@@ -105,8 +108,7 @@ public class MainTests : System.IDisposable
     {
         level.Session.Area = new(sid, mode);
         int calls = 0;
-        Coroutine.Run(Hook.LevelEnter.Routine(self => { calls++; return new object[0].GetEnumerator(); },
-            new(level.Session)));
+        Coroutine.Run(Hook.LevelEnter.Routine(self => { calls++; return new object[0].GetEnumerator(); }, new(level.Session)));
         Hook.TempleGate.TheoIsNearby(self => ++calls > 0, new() { Scene = level });
         Hook.TempleMirrorPortal.OnSwitchHit((self, side) => calls++, new() { Scene = level }, 1);
         Hook.CS04_MirrorPortal.OnEnd((self, l) => calls++, null, level);
