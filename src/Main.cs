@@ -57,7 +57,7 @@ public class Main : EverestModule
         {
             return false;
         }
-        Microsoft.Xna.Framework.Vector2 vector = entity3.Hold.Holder?.Speed ?? Microsoft.Xna.Framework.Vector2.Zero;
+        Vector2 vector = entity3.Hold.Holder?.Speed ?? Vector2.Zero;
         Logger.Log(LogLevel.Warn, "5Grim", $"y={entity3.Y}, bottom={entity3.Bottom}, top={entity3.Top}");
         // Rejects a crystal that is at least 12 units below the closed gate's bottom edge, or 64
         // or more units to the right of the gate.
