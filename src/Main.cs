@@ -31,13 +31,13 @@ public class Main : EverestModule
     /// The hooks below act only in the B-side of this SID. Every other level falls through to the
     /// original behaviour.
     /// </summary>
-    private static bool isMirg5(Session session) {
+    private static bool IsGrim5BSide(Session session) {
         return session.Area.GetSID() == "Tordemex/sides/5" && session.Area.Mode == AreaMode.BSide;
     }
 
     private static IEnumerator OnLevelEnter(On.Celeste.LevelEnter.orig_Routine orig, LevelEnter self)
     {
-        if (isMirg5(self.session)) {
+        if (IsGrim5BSide(self.session)) {
             Input.SetLightbarColor(AreaData.Get(self.session.Area).TitleBaseColor);
             // Goes straight to the level loader, so the chapter intro screen is skipped.
             Engine.Scene = new LevelLoader(self.session);
@@ -47,7 +47,7 @@ public class Main : EverestModule
     }
 
     private static bool OnTheoIsNearby(On.Celeste.TempleGate.orig_TheoIsNearby orig, TempleGate self) {
-        if (!isMirg5(((Level) self.Scene).Session)) {
+        if (!IsGrim5BSide(((Level) self.Scene).Session)) {
             return orig(self);
         }
         // This sets the gate's hitbox width to 8 on every check in this level.
@@ -71,7 +71,7 @@ public class Main : EverestModule
     }
 
     private static void OnSwitchHit(On.Celeste.TempleMirrorPortal.orig_OnSwitchHit orig, TempleMirrorPortal self, int side) {
-        if (!isMirg5(((Level) self.Scene).Session)) {
+        if (!IsGrim5BSide(((Level) self.Scene).Session)) {
             orig(self, side);
             return;
         }
@@ -106,7 +106,7 @@ public class Main : EverestModule
     }
 
     private static void OnCSEnd(On.Celeste.CS04_MirrorPortal.orig_OnEnd orig, CS04_MirrorPortal self, Level level) {
-        if (!isMirg5(level.Session)) {
+        if (!IsGrim5BSide(level.Session)) {
             orig(self, level);
             return;
         }
@@ -141,7 +141,7 @@ public class Main : EverestModule
 
     private static void OnPlayerSeekerEnd(On.Celeste.PlayerSeeker.orig_End orig, PlayerSeeker self) {
         Level level = self.Scene as Level;
-        if (!isMirg5(level.Session)) {
+        if (!IsGrim5BSide(level.Session)) {
             orig(self);
             return;
         }
@@ -162,7 +162,7 @@ public class Main : EverestModule
 
     private static void OnCrystalShatter(On.Celeste.CrystalStaticSpinner.orig_Destroy orig, CrystalStaticSpinner self, bool boss) {
         orig(self, boss);
-        if (isMirg5(((Level) self.Scene).Session)) {
+        if (IsGrim5BSide(((Level) self.Scene).Session)) {
             // Celeste.Freeze is called after the original Destroy, adding a 0.01-second freeze to
             // each shatter.
             Celeste.Freeze(0.01f);
