@@ -52,22 +52,22 @@ public class Main : EverestModule
         }
         // This sets the gate's hitbox width to 8 on every check in this level.
         self.Hitbox.Width = 8f;
-        TheoCrystal entity3 = self.Scene.Tracker.GetEntity<TheoCrystal>();
-        if (entity3 == null)
+        TheoCrystal crystal = self.Scene.Tracker.GetEntity<TheoCrystal>();
+        if (crystal == null)
         {
             return false;
         }
-        Vector2 vector = entity3.Hold.Holder?.Speed ?? Vector2.Zero;
-        Logger.Log(LogLevel.Warn, "5Grim", $"y={entity3.Y}, bottom={entity3.Bottom}, top={entity3.Top}");
+        Vector2 holderSpeed = crystal.Hold.Holder?.Speed ?? Vector2.Zero;
+        Logger.Log(LogLevel.Warn, "5Grim", $"y={crystal.Y}, bottom={crystal.Bottom}, top={crystal.Top}");
         // Rejects a crystal that is at least 12 units below the closed gate's bottom edge, or 64
         // or more units to the right of the gate.
-        if (entity3.Y >= self.Y + self.closedHeight + 12f || entity3.X >= self.X + 64f) {
+        if (crystal.Y >= self.Y + self.closedHeight + 12f || crystal.X >= self.X + 64f) {
             return false;
         }
         // The crystal must be more than 8 units right of the gate. While the holder moves left,
         // the threshold shifts by one fifteenth of that speed. For example, a holder speed of -90
         // moves it 6 units left, so the check passes from X + 2.
-        return entity3.X > self.X + 8f + (vector.X < 0f ? vector.X * 0.0666667 : 0.0);
+        return crystal.X > self.X + 8f + (holderSpeed.X < 0f ? holderSpeed.X * 0.0666667 : 0.0);
     }
 
     private static void OnSwitchHit(On.Celeste.TempleMirrorPortal.orig_OnSwitchHit orig, TempleMirrorPortal self, int side) {
